@@ -19,7 +19,7 @@ namespace DCS_Firmware_Updater
         private void ListView_PreviewMouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
             if ((sender as ListView).SelectedIndex == -1) return;
-            var vm = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<MainViewModel>();
+            var vm = CommonServiceLocator.ServiceLocator.Current.GetInstance<MainViewModel>();
             vm.UpdateDevice();
         }
     }
