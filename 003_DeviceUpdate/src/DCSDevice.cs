@@ -185,7 +185,6 @@ namespace Device_Update
                     nif.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Loopback &&
                     !nif.Name.Contains("Loopback"))
                 {
-                    var mc = nif.GetIPProperties().MulticastAddresses[0];
                     var localAddress = nif.GetIPProperties().UnicastAddresses.Where(x => x.Address.AddressFamily == AddressFamily.InterNetwork).FirstOrDefault();
                     if (localAddress != null)
                     {
