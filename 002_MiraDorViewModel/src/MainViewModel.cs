@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using MiraDor.Model;
+using DCS_Firmware_Updater.Model;
 using CIC_SDK;
 using System.Collections.ObjectModel;
 using Microsoft.Win32;
@@ -545,7 +545,7 @@ namespace MiraDor.ViewModel
                         ch.Select(
                             (x, i) => {
                                 return new ChannelVM(new Channel() {
-                                                         Id = i,
+                                                         Id = i + 1,
                                                        Current = x.current.GetValueOrDefault(),
                                                           Mode = x.mode.GetValueOrDefault(),
                                                     PulseDelay = x.pulseDelay.GetValueOrDefault(),
