@@ -136,7 +136,8 @@ namespace CIC_SDK
         // The stand-in has no light to pulse.
         public Task PulseChannelAsync(int channel) => Task.CompletedTask;
 
-        public Task<int[]> GetEventLimitsAsync(int id) => Read(s => s.ChannelLimits.ToArray());
+        // The stand-in keeps one limit per channel, the same for every event.
+        public Task<int[]> GetEventLimitsAsync(int id) => GetAllChannelLimitsAsync();
 
         public Task<int[]> GetAllChannelLimitsAsync() => Read(s => s.ChannelLimits.ToArray());
 
