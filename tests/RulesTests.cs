@@ -17,7 +17,9 @@ public class RulesTests
         Assert.Equal(new[] { "DCS-800", "Unnamed", "038010" }, new[] { unnamed.Device, unnamed.Name, unnamed.Firmware });
         Assert.Equal(7, unnamed.Revision);
 
-        Assert.Throws<FormatException>(() => DCSDevice.Parse("Advanced illumination DCS-400: Line 3\nFirmware version 038008_XX"));
+        var development = DCSDevice.Parse("Advanced illumination DCS-400: Line 3\nFirmware version 038008_XX");
+        Assert.Equal(new object[] { "038008", 0 }, new object[] { development.Firmware, development.Revision });
+        Assert.Equal(0, DCSDevice.Parse("Advanced illumination DCS-800\nFirmware version 038010").Revision);
     }
 
     [Fact]

@@ -25,13 +25,14 @@ public class UpdaterTests
     private static readonly string Controllers = Environment.GetEnvironmentVariable("DCS_CONTROLLERS");
 
     [NetworkFact]
-    public async Task DiscoverFindsEachControllerButNoneWithRevisionXX()
+    public async Task DiscoverFindsEachController()
     {
         var devices = await new Updater().GetDCSDevices();
         Assert.Equal(new[]
             {
                 "10.77.1.2 Line_3 DCS-400 038008 12 0022FEFACADE 10.77.1.1",
                 "10.77.2.2 Line_5 DCS-800 038012 4 020000000002 10.77.2.1",
+                "10.77.3.2 Spare DCS-400 038012 0 020000000003 10.77.3.1",
             },
             devices.Select(d => $"{d.Address} {d.Name} {d.Device} {d.Firmware} {d.Revision} {d.MAC} {d.LocalEndPoint.Address}").OrderBy(s => s));
     }

@@ -13,6 +13,7 @@ using System.IO;
 using System.Timers;
 using GalaSoft.MvvmLight.Messaging;
 using System.Windows;
+using System.Threading.Tasks;
 
 namespace MiraDor.ViewModel
 {
@@ -339,8 +340,9 @@ namespace MiraDor.ViewModel
             {
                 if (Set(ref _isSequenced, value))
                 {
-                    _device.SetMode(value ? DeviceMode.Sequenced : DeviceMode.Direct);
-                    IsEventActive = (!IsSequenced && Events[SelectedEvent].Id == ActiveEvent);
+                    if (IsConnected)
+                        _device.SetMode(value ? DeviceMode.Sequenced : DeviceMode.Direct);
+                    IsEventActive = (!IsSequenced && Events.ElementAtOrDefault(SelectedEvent)?.Id == ActiveEvent);
                 }
             }
         }
@@ -388,8 +390,8 @@ namespace MiraDor.ViewModel
             RemoveSequenceCommand = new RelayCommand(DeleteSequence);
             DeleteEventCommand = new RelayCommand(DeleteEvent);
             SetActiveSequenceCommand = new RelayCommand(SetActiveSequence);
-            SaveSequencesCommand = new RelayCommand(SaveSequences);
-            SaveEventsCommand = new RelayCommand(SaveAllEvents);
+            SaveSequencesCommand = new RelayCommand(async () => await SaveSequences());
+            SaveEventsCommand = new RelayCommand(async () => await SaveAllEvents());
             RunSequenceCommand = new RelayCommand(RunSequence);
             OpenNetworkSettingsCommand = new RelayCommand(OpenNetworkWindow);
             SetActiveEventCommand = new RelayCommand(setActiveEvent);
@@ -430,6 +432,7 @@ namespace MiraDor.ViewModel
             Messenger.Default.Register<DeleteSequenceCommand>(this, async (msg) =>
             {
                 await _device.DeleteSequenceByID(msg.ChoppingBlock.Id);
+                SelectedSequence = -1;
                 Sequences.Remove(msg.ChoppingBlock);
             });
 
@@ -478,6 +481,7 @@ namespace MiraDor.ViewModel
             Events.Clear();
             Sequences.Clear();
             OpChannels.Clear();
+            _validChannels = 0;
             ActiveSequence = 0;
             Status = "Disconnected";
             IsConnected = false;
@@ -665,7 +669,7 @@ namespace MiraDor.ViewModel
             Sequences.Insert(index, s);
         }
 
-        private void SaveSequences()
+        private async Task SaveSequences()
         {
             if (Sequences.Count == 0)
             {
@@ -681,7 +685,7 @@ namespace MiraDor.ViewModel
 
             foreach (var i in _device.Sequences)
             {
-                _device.SaveSequence(i.Id);
+                await _device.SaveSequence(i.Id);
             }
             if (Sequences.Count == 1)
             {
@@ -742,7 +746,9 @@ namespace MiraDor.ViewModel
                 return;
             }
             var tad = Sequences[SelectedSequence].Id;
-            Sequences.RemoveAt(SelectedSequence);
+            var deleted = SelectedSequence;
+            SelectedSequence = -1;
+            Sequences.RemoveAt(deleted);
             try
             {
                 await _device.DeleteSequenceByID(tad);
@@ -809,7 +815,7 @@ namespace MiraDor.ViewModel
         /// <summary>
         /// Writes all events to the device
         /// </summary>
-        private async void SaveAllEvents()
+        private async Task SaveAllEvents()
         {
             if (Events.Count == 0)
             {
@@ -926,7 +932,7 @@ namespace MiraDor.ViewModel
         {
             if(await _device.EraseEventsAsync())
             {
-                SaveAllEvents();
+                await SaveAllEvents();
             } else
             {
                 MessageBox.Show("Unable to delete events currently on the device", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -934,7 +940,7 @@ namespace MiraDor.ViewModel
             }
             if (await _device.EraseSequencesAsync())
             {
-                SaveSequences();
+                await SaveSequences();
             }
             else
             {

@@ -26,7 +26,7 @@ namespace Device_Update
             DCSDevice ud = new DCSDevice()
             {
                 Firmware = r.Groups[8].Value,
-                Revision = int.Parse(r.Groups[10].Value),
+                Revision = int.TryParse(r.Groups[10].Value, out int revision) ? revision : 0,
                 Name = r.Groups[3]?.Value ?? "Unnamed"
             };
             if (String.IsNullOrEmpty(ud.Name))
@@ -372,6 +372,7 @@ namespace Device_Update
         {
             OnRaiseUpdateEvent(new UpdateEventArgs("Error updating firmware", false));
             updateFile = null;
+            STAHP = true;
             if (_bootpServer.IsBound)
                 _bootpServer.Close();
         }
