@@ -97,8 +97,7 @@ namespace MiraDor.ViewModel
 
         private async void setOpChannels(EventVM e)
         {
-            var s = await _device.GetEventLimitsAsync(e.Id);
-            var limits = s;
+            var limits = await _device.GetEventLimitsAsync(e.Id);
             IEnumerable<ChannelVM> channels = e.Channels.AsEnumerable();
             Application.Current.Dispatcher.Invoke(() =>
             {
