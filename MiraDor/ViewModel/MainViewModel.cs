@@ -744,13 +744,13 @@ namespace MiraDor.ViewModel
             {
                 return;
             }
-            var tad = Sequences[SelectedSequence].Id;
+            var seqID = Sequences[SelectedSequence].Id;
             var deleted = SelectedSequence;
             SelectedSequence = -1;
             Sequences.RemoveAt(deleted);
             try
             {
-                await _device.DeleteSequenceByID(tad);
+                await _device.DeleteSequenceByID(seqID);
             } 
             catch(ArgumentException)
             {
